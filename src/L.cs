@@ -1,0 +1,13 @@
+namespace EmeraudeAdmin;
+
+/// <summary>
+/// Picks the English or the French text of a message, after the Language setting.
+/// </summary>
+internal static class L
+{
+    /// <summary>
+    /// Until the config is bound Lang is null, so English is used.
+    /// </summary>
+    public static bool Fr => Plugin.Lang != null && Plugin.Lang.Value == Language.French;
+    public static string T(string en, string fr) => Fr ? fr : en;
+}
