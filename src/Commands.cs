@@ -1,5 +1,4 @@
 using System.Linq;
-using Terminal = global::Terminal;
 
 namespace EmeraudeAdmin;
 

@@ -1,5 +1,8 @@
 namespace EmeraudeAdmin;
 
+/// <summary>The languages of the plugin's texts, chosen by the Language setting.</summary>
+public enum Language { English, French }
+
 /// <summary>
 /// Picks the English or the French text of a message, after the Language setting.
 /// </summary>
