@@ -73,6 +73,8 @@ public class Game : MonoBehaviour
             Player p = go.AddComponent<Player>();
             p.Load(m_playerProfile.m_data);
             Player.m_localPlayer = p;
+            // The server hears of the new character before anything the character does.
+            ZNet.instance.ReportCharacter();
             p.OnSpawned();
         }
     }

@@ -134,16 +134,14 @@ public class ZNet : MonoBehaviour
             while (m_listener.Pending())
                 m_peers.Add(new ZNetPeer { m_socket = new Link(m_listener.AcceptTcpClient(), "") });
         foreach (ZNetPeer peer in m_peers.ToList()) Receive(peer);
-        if (m_serverPeer != null)
-        {
-            ReportCharacter();
-            Receive(m_serverPeer);
-        }
+        ReportCharacter();
+        if (m_serverPeer != null) Receive(m_serverPeer);
     }
 
     /// <summary>A client tells the server where its character is, and whether it has one alive.</summary>
-    private void ReportCharacter()
+    internal void ReportCharacter()
     {
+        if (m_serverPeer == null) return;
         Player p = Player.m_localPlayer;
         ZDOID id = p != null ? p.GetZDOID() : ZDOID.None;
         Vector3 pos = p != null ? p.transform.position : m_sentPos;
