@@ -39,4 +39,24 @@ public class HostJournalTests(HostInProcess host)
         Frames(1, 300f);
         Assert.Equal(1, Count(host.Journal("Alice_hote.log"), "| inventaire :"));
     }
+
+    /// <summary>What the host's console printed after running the line and a few frames.</summary>
+    string Typed(string line, int frames = 1)
+    {
+        int start = host.Output.ToString().Length;
+        global::Console.instance.TryRunCommand(line);
+        Frames(frames, 1f);
+        return host.Output.ToString().Substring(start);
+    }
+
+    [Fact]
+    public void DayAndNightMoveTheWorldClockOnToTheMorningOrTheEvening()
+    {
+        Assert.Contains("Il fait déjà jour.", Typed("adm:jour"));
+        Assert.Contains("Passage au soir.", Typed("adm:nuit"));
+        Assert.Contains("Le temps défile déjà.", Typed("adm:nuit", 13));
+        Assert.Contains("Il fait déjà nuit.", Typed("adm:night"));
+        Assert.Contains("Passage au matin.", Typed("adm:day", 13));
+        Assert.Contains("Il fait déjà jour.", Typed("adm:day"));
+    }
 }

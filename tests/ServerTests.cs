@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace EmeraudeAdmin.Tests;
@@ -23,6 +24,7 @@ public class ServerTests
         alice.Expect("(0, 30, 0)");
         alice.Type("adm:tp Bob 100 200");
         bob.Expect("Teleported to (100.00, 30.00, 200.00).");
+        Thread.Sleep(500); // the server hears of a new position a frame later
         alice.Type("adm:pos Bob");
         alice.Expect("[Emeraude Admin] Bob is at (100, 30, 200)");
         alice.Type("adm:tp Alice Bob");
@@ -57,6 +59,7 @@ public class ServerTests
         Directory.CreateDirectory(Path.Combine(server.Dir, "BepInEx/config/emeraude-minerais"));
         File.WriteAllLines(Path.Combine(server.Dir, "BepInEx/config/emeraude-minerais/classement.tsv"),
             new[] { "id\tname\tstat\titem\tcount", "1\tAlice\tmined\tCopperOre\t12", "2\tBob\tmined\tTinOre\t30", "2\tBob\tbad row" });
+        Directory.CreateDirectory(Path.Combine(server.Dir, "BepInEx/config/emeraude-admin"));
         File.WriteAllText(Path.Combine(server.Dir, "BepInEx/config/emeraude-admin/commands.txt"), "# a comment\nadm:players\ngod on\nores\n");
         string replies = server.WaitFile("BepInEx/config/emeraude-admin/replies.log", "| ores");
         Assert.Contains("| players\n    Nobody in game.", replies);

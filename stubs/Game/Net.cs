@@ -201,8 +201,12 @@ public class ZRoutedRpc
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name] = f;
 
+    /// <summary>To the server; nothing goes out once a client has lost it.</summary>
     public void InvokeRoutedRPC(string methodName, params object[] parameters)
-        => InvokeRoutedRPC(ZNet.instance.IsServer() ? ZNet.GetUID() : ZNet.instance.GetServerPeer()?.m_uid ?? Everybody, methodName, parameters);
+    {
+        long server = ZNet.instance.IsServer() ? ZNet.GetUID() : ZNet.instance.GetServerPeer()?.m_uid ?? Everybody;
+        if (server != Everybody) InvokeRoutedRPC(server, methodName, parameters);
+    }
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
         => Route(ZNet.GetUID(), targetPeerID, methodName, parameters);
