@@ -602,7 +602,7 @@ internal static partial class Server
         // The file is rewritten before anything is sent. If the write fails, nothing is handed
         // over and the entries stay for the next spawn, rather than being given twice. Malformed
         // lines are left in the file.
-        try { File.WriteAllLines(PendingPath, entries.Except(due), Utf8); }
+        try { File.WriteAllLines(PendingPath, entries.Where(l => !due.Contains(l)), Utf8); }
         catch (Exception e) { Debug.LogWarning("[Emeraude Admin] cannot write " + PendingPath + ": " + e.Message); return; }
 
         foreach (string l in due)
@@ -626,7 +626,7 @@ internal static partial class Server
             string target = Clean(a[2]);
             List<string> cancelled = parsed.Where(t => t.f[1].Equals(target, StringComparison.OrdinalIgnoreCase)).Select(t => t.line).ToList();
             if (cancelled.Count == 0) return L.T("Nothing waiting for \"" + a[2] + "\".", "Rien en attente pour « " + a[2] + " ».");
-            File.WriteAllLines(PendingPath, entries.Except(cancelled), Utf8);
+            File.WriteAllLines(PendingPath, entries.Where(l => !cancelled.Contains(l)), Utf8);
             return L.T($"{cancelled.Count} pending give(s) for {a[2]} cancelled.", $"{cancelled.Count} don(s) en attente pour {a[2]} annulé(s).");
         }
         if (a.Length > 1) return L.T("Usage: adm:pending  or  adm:pending clear <player>", "Usage : adm:attente  ou  adm:attente clear <joueur>");

@@ -146,6 +146,12 @@ public class PlayerSideTests
 
         bob.Type("quit");
         Assert.True(bob.Exited());
+        GameProcess carol = game.Join("Carol", "acc-carol");
+        carol.Type("quit");
+        Assert.True(carol.Exited());
+        // Two same gives in the same second: two lines alike, both to be kept.
+        File.WriteAllText(Path.Combine(server.Dir, "BepInEx/config/emeraude-admin/commands.txt"), "give Carol Wood 5\ngive Carol Wood 5\n");
+        server.WaitFile("BepInEx/config/emeraude-admin/replies.log", "| give Carol Wood 5\n    Carol is not online");
         alice.Type("adm:give Bob Resin 2");
         alice.Expect("Bob is not online: 2 Resin will be given at their next spawn (adm:pending).");
         alice.Type("adm:give Bob Stone 3");
@@ -153,12 +159,14 @@ public class PlayerSideTests
         alice.Expect("Bob: 2 Resin, 3 Stone");
         alice.Type("adm:pending clear Bob");
         alice.Expect("2 pending give(s) for Bob cancelled.");
+        alice.Type("adm:pending");
+        alice.Expect("Carol: 5 Wood, 5 Wood");
         alice.Type("adm:give Bob Flint 4 2");
         alice.Expect("Bob is not online");
         bob = game.Join("Bob", "acc-bob");
         bob.Expect("[screen] Received: 4 Flint");
         server.WaitFile(BobJournal, ": 4 Flint (quality 2)");
         alice.Type("adm:attente");
-        alice.Expect("No pending give.");
+        alice.Expect("Carol: 5 Wood, 5 Wood");
     }
 }
