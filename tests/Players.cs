@@ -47,11 +47,10 @@ public sealed class GameProcess : IDisposable
         lock (lines) throw new Xunit.Sdk.XunitException($"no \"{text}\" in:\n{string.Join("\n", lines)}");
     }
 
-    /// <summary>What the process printed from now on, once it has had the time to answer.</summary>
-    public List<string> Next(int milliseconds = 1500)
+    /// <summary>Whether any line printed so far holds the text.</summary>
+    public bool Printed(string text)
     {
-        Thread.Sleep(milliseconds);
-        lock (lines) { List<string> next = lines.Skip(read).ToList(); read = lines.Count; return next; }
+        lock (lines) return lines.Any(l => l.Contains(text));
     }
 
     public bool Exited(int seconds = 10) => process.WaitForExit(seconds * 1000);

@@ -75,8 +75,10 @@ public class ServerTests
         using Players game = new();
         GameProcess alice = game.Host("Alice");
         GameProcess bob = game.Join("Bob", "acc-bob");
-        alice.Type("adm:players");
-        alice.Expect("[Emeraude Admin] ");
+        Assert.True(alice.Printed("Emeraude Admin 1.5.0 loaded (English)"));
+        alice.Type("adm:aide");
+        alice.Expect("[Emeraude Admin] Admin commands:");
+        alice.Expect("  adm:kick <player> [reason] : kicks a player out of the server");
         alice.Type("adm:expulser Alice");
         alice.Expect("[Emeraude Admin] The host can't be kicked.");
         bob.Type("adm:pos Alice");
