@@ -68,18 +68,18 @@ namespace UnityEngine
     {
         internal static readonly List<MonoBehaviour> live = new List<MonoBehaviour>();
 
-        /// <summary>Awake and Update are private in the behaviours, and found by name as the engine does.</summary>
+        private static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
+
+        /// <summary>Awake and Update are private in the behaviours, and found by name as the engine does, once for each type.</summary>
         internal void Call(string method)
         {
-            for (Type t = GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+            if (!s_methods.TryGetValue((GetType(), method), out MethodInfo m))
             {
-                MethodInfo m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                if (m != null)
-                {
-                    m.Invoke(this, null);
-                    return;
-                }
+                for (Type t = GetType(); m == null && t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                    m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                s_methods[(GetType(), method)] = m;
             }
+            m?.Invoke(this, null);
         }
     }
 
