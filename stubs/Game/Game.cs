@@ -13,7 +13,7 @@ using UnityEngine;
 public class Game : MonoBehaviour
 {
     public static Game instance;
-    private static readonly Vector3 SpawnPoint = new Vector3(0f, 30f, 0f);
+    internal static readonly Vector3 SpawnPoint = new Vector3(0f, 30f, 0f);
     private const float AutoSaveEvery = 1200f;
     private const float RespawnAfter = 3f;
 
@@ -149,7 +149,7 @@ public class PlayerProfile
 {
     internal class Data
     {
-        internal Vector3 Position = new Vector3(0f, 30f, 0f);
+        internal Vector3 Position = Game.SpawnPoint;
         internal List<ItemDrop.ItemData> Items = new List<ItemDrop.ItemData>();
         internal ItemDrop.ItemData Right, Chest;
         internal Dictionary<string, string> Custom = new Dictionary<string, string>();

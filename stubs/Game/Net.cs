@@ -95,7 +95,7 @@ public class ZNet : MonoBehaviour
     /// <summary>Drops a peer: the peer is told, then its connection closes.</summary>
     private void InternalKick(ZNetPeer peer)
     {
-        ((Link)peer.m_socket).Send(Wire.Frame(Wire.Kicked, w => { }));
+        Send(peer, Wire.Frame(Wire.Kicked, w => { }));
         Disconnect(peer);
     }
 

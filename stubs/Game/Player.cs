@@ -167,10 +167,14 @@ public class Player : Humanoid
     internal void Equip(string prefab)
     {
         ItemDrop.ItemData item = m_inventory.GetAllItems().FirstOrDefault(i => i.m_dropPrefab?.name == prefab && i.m_shared.m_itemType != ItemDrop.ItemType.Material);
-        if (item == null) System.Console.WriteLine($"No {prefab} to equip.");
-        else if (item.m_shared.m_itemType == ItemDrop.ItemType.Chest) m_chestItem = item;
+        if (item == null)
+        {
+            System.Console.WriteLine($"No {prefab} to equip.");
+            return;
+        }
+        if (item.m_shared.m_itemType == ItemDrop.ItemType.Chest) m_chestItem = item;
         else m_rightItem = item;
-        if (item != null) System.Console.WriteLine($"Equipped {prefab}.");
+        System.Console.WriteLine($"Equipped {prefab}.");
     }
 
     /// <summary>One hit with the item in hand, or the fists; the item wears by one.</summary>
@@ -213,8 +217,8 @@ public class Player : Humanoid
     {
         transform.position = data.Position;
         foreach (ItemDrop.ItemData i in data.Items) m_inventory.GetAllItems().Add(i);
-        m_rightItem = data.Items.FirstOrDefault(i => i == data.Right);
-        m_chestItem = data.Items.FirstOrDefault(i => i == data.Chest);
+        m_rightItem = data.Right;
+        m_chestItem = data.Chest;
         foreach (KeyValuePair<string, string> kv in data.Custom) m_customData[kv.Key] = kv.Value;
         foreach (KeyValuePair<Skills.SkillType, float> kv in data.Skills) m_skills.m_levels[kv.Key] = kv.Value;
     }
