@@ -34,7 +34,7 @@ internal static partial class Server
         ZDO portal = matching.OrderByDescending(z => Vector3.Distance(z.GetPosition(), who.m_refPos)).First();
         // The player lands 2.5 units in front of the portal, along its forward axis, and 0.5 up.
         Vector3 anchor = portal.GetPosition() + portal.GetRotation() * Vector3.forward * 2.5f + Vector3.up * 0.5f;
-        ZRoutedRpc.instance.InvokeRoutedRPC(who.m_uid, "EA_Teleport", anchor, true);
+        ZRoutedRpc.instance.InvokeRoutedRPC(who.m_uid, Net.Teleport, anchor, true);
         string place = L.T("portal " + keys[0] + " " + Net.Pos(portal.GetPosition()), "portail " + keys[0] + " " + Net.Pos(portal.GetPosition()));
         Journal(who, who.m_playerName, who.m_refPos, L.T("teleported by " + admin + " to " + place, "téléporté par " + admin + " vers " + place));
         return who.m_playerName + L.T(" teleported to " + place + ".", " téléporté vers " + place + ".");
@@ -63,7 +63,7 @@ internal static partial class Server
         if (who == null) return error;
         ZDO tomb = mine[index - 1];
         // beside the tombstone, a little to one side
-        ZRoutedRpc.instance.InvokeRoutedRPC(who.m_uid, "EA_Teleport", tomb.GetPosition() + new Vector3(1.5f, 0.5f, 0), true);
+        ZRoutedRpc.instance.InvokeRoutedRPC(who.m_uid, Net.Teleport, tomb.GetPosition() + new Vector3(1.5f, 0.5f, 0), true);
         string place = L.T("tombstone ", "tombe ") + Net.Pos(tomb.GetPosition());
         Journal(who, who.m_playerName, who.m_refPos, L.T("teleported by " + admin + " to " + place, "téléporté par " + admin + " vers " + place));
         return who.m_playerName + L.T(" teleported to " + place + ".", " téléporté vers " + place + ".");

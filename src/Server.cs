@@ -188,7 +188,7 @@ internal static partial class Server
         }
     }
 
-    static void Reply(long to, string text) => ZRoutedRpc.instance.InvokeRoutedRPC(to, "EA_Reply", text);
+    static void Reply(long to, string text) => ZRoutedRpc.instance.InvokeRoutedRPC(to, Net.Reply, text);
 
     /// <summary>A single player, matching exactly or by beginning, with enough spelling for any keyboard.</summary>
     static ZNetPeer Find(string name, out string error)
@@ -286,7 +286,7 @@ internal static partial class Server
                     onGround = true;
                     where = there.m_playerName + " " + Net.Pos(there.m_refPos);
                 }
-                ZRoutedRpc.instance.InvokeRoutedRPC(moved.m_uid, "EA_Teleport", destination, onGround);
+                ZRoutedRpc.instance.InvokeRoutedRPC(moved.m_uid, Net.Teleport, destination, onGround);
                 Journal(moved, moved.m_playerName, moved.m_refPos, L.T("teleported by " + admin + " to " + where, "téléporté par " + admin + " vers " + where));
                 return moved.m_playerName + L.T(" teleported to " + where + ".", " téléporté vers " + where + ".");
 
@@ -315,7 +315,7 @@ internal static partial class Server
                     QueueGive(absent, prefab.name, amount, quality, admin);
                     return L.T($"{absent} is not online: {amount} {prefab.name} will be given at their next spawn (adm:pending).", $"{absent} n'est pas en ligne : {amount} {prefab.name} lui sera remis à sa prochaine apparition (adm:attente).");
                 }
-                ZRoutedRpc.instance.InvokeRoutedRPC(to.m_uid, "EA_Give", prefab.name, amount, quality);
+                ZRoutedRpc.instance.InvokeRoutedRPC(to.m_uid, Net.Give, prefab.name, amount, quality);
                 Journal(to, to.m_playerName, to.m_refPos, L.T($"receives from {admin}: {amount} {prefab.name}", $"reçoit de {admin} : {amount} {prefab.name}") + (quality > 1 ? L.T(" (quality " + quality + ")", " (qualité " + quality + ")") : ""));
                 return L.T($"{amount} {prefab.name} given to {to.m_playerName}.", $"{amount} {prefab.name} donné(s) à {to.m_playerName}.");
             }
@@ -440,7 +440,7 @@ internal static partial class Server
             case "say":
                 if (a.Length < 2) return L.T("Usage: adm:say <message>", "Usage : adm:say <message>");
                 string message = string.Join(" ", a.Skip(1));
-                ZRoutedRpc.instance.InvokeRoutedRPC(0, "ShowMessage", 2, message);
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "ShowMessage", (int)MessageHud.MessageType.Center, message);
                 return L.T("Message shown to everyone: ", "Message affiché à tous : ") + message;
 
             case "day":
@@ -461,7 +461,7 @@ internal static partial class Server
                 // The message is sent before the kick, while the victim is still connected to
                 // receive it.
                 if (reason.Length > 0)
-                    ZRoutedRpc.instance.InvokeRoutedRPC(victim.m_uid, "ShowMessage", 2, L.T("Kicked: ", "Expulsé : ") + reason);
+                    ZRoutedRpc.instance.InvokeRoutedRPC(victim.m_uid, "ShowMessage", (int)MessageHud.MessageType.Center, L.T("Kicked: ", "Expulsé : ") + reason);
                 Journal(victim, victim.m_playerName, victim.m_refPos, L.T("kicked by " + admin, "expulsé par " + admin) + (reason.Length > 0 ? " : " + reason : ""));
                 KickPeer(ZNet.instance, victim);
                 return L.T(victim.m_playerName + " kicked.", victim.m_playerName + " expulsé.");
@@ -474,7 +474,7 @@ internal static partial class Server
         static bool IsState(string s) => s.Equals("on", StringComparison.OrdinalIgnoreCase) || s.Equals("off", StringComparison.OrdinalIgnoreCase);
     }
 
-    static void Do(long uid, string action, string arg) => ZRoutedRpc.instance.InvokeRoutedRPC(uid, "EA_Do", action, arg);
+    static void Do(long uid, string action, string arg) => ZRoutedRpc.instance.InvokeRoutedRPC(uid, Net.Do, action, arg);
 
     static string SkillNames =>
         string.Join(", ", Enum.GetValues(typeof(Skills.SkillType)).Cast<Skills.SkillType>()
@@ -609,7 +609,7 @@ internal static partial class Server
         {
             ParsePending(l, out string[] g);
             int amount = int.Parse(g[3]), quality = int.Parse(g[4]);
-            ZRoutedRpc.instance.InvokeRoutedRPC(uid, "EA_Give", g[2], amount, quality);
+            ZRoutedRpc.instance.InvokeRoutedRPC(uid, Net.Give, g[2], amount, quality);
             Journal(peer, name, pos, L.T($"receives from {g[5]} (waiting since {g[0]}): {amount} {g[2]}", $"reçoit de {g[5]} (en attente depuis le {g[0]}) : {amount} {g[2]}") + (quality > 1 ? L.T(" (quality " + quality + ")", " (qualité " + quality + ")") : ""));
         }
     }
