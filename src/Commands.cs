@@ -54,7 +54,7 @@ internal static class Commands
     /// </summary>
     public static string Help =>
         L.T("Admin commands:", "Commandes admin :") + "\n" +
-        string.Join("\n", All.Select(c => "  adm:" + (L.Fr && c.Fr != null ? c.Fr : c.En) + " " + L.T(c.HelpEn, c.HelpFr)));
+        string.Join("\n", All.Select(c => "  " + Prefix + (L.Fr && c.Fr != null ? c.Fr : c.En) + " " + L.T(c.HelpEn, c.HelpFr)));
 
     public static void Register()
     {

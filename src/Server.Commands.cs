@@ -102,7 +102,7 @@ internal static partial class Server
         // The header row is skipped. Rows without five columns or with a non-integer last column
         // are ignored.
         List<string[]> rows = File.ReadAllLines(file, Utf8).Skip(1)
-            .Select(l => l.Split('\t')).Where(c => c.Length == 5 && long.TryParse(c[4], out _)).ToList();
+            .Select(l => l.Split(Tab)).Where(c => c.Length == 5 && long.TryParse(c[4], out _)).ToList();
         (string Stat, string Label)[] stats =
         {
             ("mined", L.T("Ore mined", "Minerai récolté")), ("ore", L.T("Ore smelted", "Minerai mis au four")),
@@ -115,7 +115,7 @@ internal static partial class Server
             System.Text.StringBuilder text = new();
             foreach ((string stat, string label) in stats)
             {
-                System.Collections.Generic.List<(string Name, long Bars)> top = rows.Where(c => c[2] == stat)
+                List<(string Name, long Bars)> top = rows.Where(c => c[2] == stat)
                     .GroupBy(c => c[0]).Select(g => (Name: g.Last()[1], Bars: g.Sum(c => long.Parse(c[4]))))
                     .OrderByDescending(t => t.Bars).Take(5).ToList();
                 text.Append(label).Append(" :");

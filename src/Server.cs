@@ -43,7 +43,7 @@ internal static partial class Server
     /// Every character other than a letter, digit, '-' or '_' becomes '_', and null gives an empty
     /// string: "Jean Luc" becomes "Jean_Luc".
     /// </summary>
-    static string Clean(string s) => new(((s ?? "")).Select(c => char.IsLetterOrDigit(c) || c is '-' or '_' ? c : '_').ToArray());
+    static string Clean(string s) => new((s ?? "").Select(c => char.IsLetterOrDigit(c) || c is '-' or '_' ? c : '_').ToArray());
 
     /// <summary>
     /// The file name is the cleaned name, then '_', then the cleaned id. PlayerOf and KnownPlayers
@@ -500,7 +500,7 @@ internal static partial class Server
     static void CheckInbox()
     {
         if (Time.time < nextInbox) return;
-        nextInbox = Time.time + 2f;
+        nextInbox = Time.time + InboxEvery;
         if (!File.Exists(CommandsPath) || new FileInfo(CommandsPath).Length == 0) return;
 
         string running = CommandsPath + ".running";
@@ -522,7 +522,7 @@ internal static partial class Server
         foreach (string raw in lines)
         {
             string cmd = raw.Trim();
-            if (cmd.StartsWith("adm:", StringComparison.OrdinalIgnoreCase)) cmd = cmd.Substring(4);
+            if (cmd.StartsWith(Commands.Prefix, StringComparison.OrdinalIgnoreCase)) cmd = cmd.Substring(Commands.Prefix.Length);
             // Lines starting with # are comments. The adm: prefix is optional here.
             if (cmd.Length == 0 || cmd.StartsWith("#")) continue;
 
@@ -574,7 +574,7 @@ internal static partial class Server
     }
 
     static void QueueGive(string player, string prefab, int amount, int quality, string admin) =>
-        File.AppendAllText(PendingPath, string.Join("\t", Now, player, prefab, amount, quality, admin) + "\n", Utf8);
+        File.AppendAllText(PendingPath, string.Join(Tab, Now, player, prefab, amount, quality, admin) + "\n", Utf8);
 
     /// <summary>
     /// A valid line has six tab-separated fields: time, player, prefab, amount, quality and admin.
@@ -582,7 +582,7 @@ internal static partial class Server
     /// </summary>
     static bool ParsePending(string line, out string[] fields)
     {
-        fields = line.Split('\t');
+        fields = line.Split(Tab);
         return fields.Length == 6 && int.TryParse(fields[3], out _) && int.TryParse(fields[4], out _);
     }
 
