@@ -113,7 +113,7 @@ public class Plugin : BepInEx.BaseUnityPlugin
         new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
         // If the terminal was initialized before patching, the InitTerminal postfix will not fire,
         // so commands are registered here instead.
-        if (HarmonyLib.Traverse.Create(typeof(Terminal)).Field<bool>("m_terminalInitialized").Value) Commands.Register();
+        if (Traverse.Create(typeof(Terminal)).Field<bool>("m_terminalInitialized").Value) Commands.Register();
         Logger.LogInfo($"{Name} {Version} loaded ({Lang.Value})");
     }
 

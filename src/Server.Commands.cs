@@ -155,11 +155,11 @@ internal static partial class Server
         double day = env.m_dayLengthSec;
         double start = Math.Floor(now / day) * day;
         double fraction = (now - start) / day;
-        // True in the middle of the cycle, for a fraction from 0.15 up to 0.85; the code answers
-        // "already night" outside that span. With m_dayLengthSec = 1800 and now = 4500: start =
+        // Day is the middle of the cycle, a fraction from 0.15 up to 0.85; outside that span the
+        // code answers "already night". With m_dayLengthSec = 1800 and now = 4500: start =
         // 3600 and fraction = 0.5.
-        bool isNight = fraction is >= 0.15 and < 0.85;
-        if (night == !isNight)
+        bool isDay = fraction is >= 0.15 and < 0.85;
+        if (night == !isDay)
             return night ? L.T("It is already night.", "Il fait déjà nuit.") : L.T("It is already day.", "Il fait déjà jour.");
 
         if (!night)
